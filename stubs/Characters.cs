@@ -40,7 +40,7 @@ public class Character : MonoBehaviour, Hoverable
     protected Rigidbody m_body;
     private float health;
 
-    protected virtual void Awake()
+    private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
@@ -113,13 +113,6 @@ public sealed class Player : Humanoid
     private Vector3 m_detachOffset;
     private IDoodadController m_doodadController;
 
-    protected override void Awake()
-    {
-        base.Awake();
-        m_inventory = new Inventory();
-        m_skills = new Skills();
-    }
-
     private void LateUpdate()
     {
         UpdateEyeRotation();
@@ -130,18 +123,19 @@ public sealed class Player : Humanoid
     private void UpdateEyeRotation() => m_eye.rotation = Quaternion.Euler(m_lookPitch, m_lookYaw, 0f);
 
     public ZDOID GetZDOID() => m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public Inventory GetInventory() => m_inventory;
-    public Skills GetSkills() => m_skills;
-    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public Inventory GetInventory() => m_inventory ??= new Inventory();
+    public Skills GetSkills() => m_skills ??= new Skills();
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => GetSkills().RaiseSkill(skill, value);
     public void Message(MessageHud.MessageType type, string msg) => m_lastMessage = msg;
 
     /// Takes the recipe's resources from the inventory and adds its item.
     public bool Craft(Recipe recipe)
     {
-        if (recipe.m_resources.Any(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)) return false;
+        Inventory inventory = GetInventory();
+        if (recipe.m_resources.Any(r => inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)) return false;
         foreach (Piece.Requirement r in recipe.m_resources)
-            m_inventory.RemoveItem(m_inventory.GetItem(r.m_resItem.m_itemData.m_shared.m_name), r.m_amount);
-        m_inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+            inventory.RemoveItem(inventory.GetItem(r.m_resItem.m_itemData.m_shared.m_name), r.m_amount);
+        inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
         return true;
     }
 

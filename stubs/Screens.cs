@@ -77,7 +77,7 @@ public sealed class GameCamera : MonoBehaviour
     private void LateUpdate()
     {
         if (!Player.m_localPlayer) return;
-        GetCameraPosition(Time.deltaTime, out Vector3 pos, out Quaternion rot);
+        GetCameraPosition(Time.fixedDeltaTime, out Vector3 pos, out Quaternion rot);
         transform.SetPositionAndRotation(pos, rot);
     }
 

@@ -291,7 +291,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float fixedDeltaTime => 0.02f;
-        public static float deltaTime => fixedDeltaTime;
     }
 
     public static class LayerMask

@@ -222,7 +222,7 @@ public class JobTests : WorldTest
     }
 
     [Fact]
-    public void DeadMountDropsItsSaddleOnce()
+    public void DeadMountDropsOneSaddle()
     {
         Do("spawn TamedDrake", "give ArrowNeedle 2", "shoot ArrowNeedle", "shoot ArrowNeedle");
         Assert.Equal(new[] { "DrakeSaddle(Clone)" }, Object.FindObjectsOfType<ItemDrop>().Select(i => i.name));
