@@ -33,7 +33,6 @@ public sealed class ZDO
 
     private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out object value) ? (T)value : fallback;
     public float GetFloat(int hash, float fallback = 0f) => Get(hash, fallback);
-    public float GetFloat(string name, float fallback = 0f) => Get(name.GetStableHashCode(), fallback);
     public bool GetBool(string name, bool fallback = false) => Get(name.GetStableHashCode(), fallback);
     public long GetLong(string name, long fallback = 0L) => Get(name.GetStableHashCode(), fallback);
     public string GetString(int hash, string fallback = "") => Get(hash, fallback);

@@ -101,7 +101,6 @@ namespace UnityEngine
     {
         public Vector3 center = center;
         public Vector3 extents = size / 2f;
-        public readonly Vector3 size => extents * 2f;
         public readonly Vector3 min => center - extents;
         public readonly Vector3 max => center + extents;
     }
