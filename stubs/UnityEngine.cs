@@ -89,9 +89,10 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     object value = f.GetValue(target);
+                    Type type = value?.GetType();
                     if (value is Object o && map.TryGetValue(o, out Object copy)) f.SetValue(target, copy);
-                    else if (value != null && value is not Object && value.GetType().IsClass && Attribute.IsDefined(value.GetType(), typeof(SerializableAttribute))
-                             && value.GetType().Assembly == typeof(Object).Assembly)
+                    else if (type != null && value is not Object && type.IsClass && Attribute.IsDefined(type, typeof(SerializableAttribute))
+                             && type.Assembly == typeof(Object).Assembly)
                     {
                         object plain = CloneMethod.Invoke(value, null);
                         Repoint(plain, map);
@@ -210,8 +211,8 @@ namespace UnityEngine
 
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
-        /// Calls a lifecycle message such as Awake or FixedUpdate, declared with any access.
-        internal void Send(string message)
+        /// The lifecycle message such as Awake or FixedUpdate that this component declares with any access, or null.
+        internal MethodInfo Handler(string message)
         {
             Type type = GetType();
             if (!Messages.TryGetValue((type, message), out MethodInfo method))
@@ -220,8 +221,10 @@ namespace UnityEngine
                     method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
                 Messages[(type, message)] = method;
             }
-            method?.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null);
+            return method;
         }
+
+        internal void Send(string message) => Handler(message)?.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null);
     }
 
     public class Behaviour : Component

@@ -147,7 +147,7 @@ public static class World
         foreach (GameObject go in GameObject.all.ToArray())
         foreach (Component c in go.components.ToArray())
         {
-            if (!c || !go.activeInHierarchy || c is Behaviour { enabled: false }) continue;
+            if (!c || !go.activeInHierarchy || c is Behaviour { enabled: false } || c.Handler(message) == null) continue;
             ZNetView view = c.GetComponentInParent<ZNetView>();
             ZNet.instance.RunAs(view && view.IsValid() ? view.GetZDO().GetOwner() : ZDOMan.instance.m_sessionID, () => c.Send(message));
         }
