@@ -131,7 +131,7 @@ public sealed class DrakeMount : MonoBehaviour, Interactable, Hoverable, IDoodad
         // Using the drake you are already controlling dismounts.
         if (player.GetDoodadController() == (IDoodadController)this) { player.StopDoodadControl(); return true; }
         if (player.IsAttached() || player.GetDoodadController() != null || player.IsDead() ||
-            Vector3.Distance(player.transform.position, seat.position) > 6f) return false;
+            Vector3.Distance(player.transform.position, seat.position) > UseRange) return false;
         if (alt)
         {
             if (Rider != ZDOID.None) return false;
@@ -177,7 +177,7 @@ public sealed class DrakeMount : MonoBehaviour, Interactable, Hoverable, IDoodad
         if (!view.IsOwner() || character.IsDead()) return;
         ZDO zdo = ZDOMan.instance.GetZDO(playerID);
         // The sender must own the player ZDO it names; the current rider may request again.
-        if (zdo != null && zdo.GetOwner() == sender && Vector3.Distance(zdo.GetPosition(), seat.position) <= 6f &&
+        if (zdo != null && zdo.GetOwner() == sender && Vector3.Distance(zdo.GetPosition(), seat.position) <= UseRange &&
             (Rider == ZDOID.None || Rider == playerID))
         {
             view.GetZDO().Set(RiderKey, playerID);
