@@ -168,7 +168,7 @@ namespace RideableDrakes
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
         {
-            return item?.m_dropPrefab?.name == "DrakeSaddle" && Interact(user, false, false);
+            return item?.m_dropPrefab?.name == ItemRegistration.Saddle && Interact(user, false, false);
         }
 
         private void RequestTame(long sender, ZDOID playerID)
@@ -206,7 +206,7 @@ namespace RideableDrakes
             if (view.IsOwner()) character.SetTamed(true);
             if (!GetComponent<DrakeMount>())
             {
-                GameObject prefab = ZNetScene.instance.GetPrefab("TamedDrake");
+                GameObject prefab = ZNetScene.instance.GetPrefab(CreatureRegistration.PrefabName);
                 transform.localScale = prefab.transform.localScale;
                 Transform saddle = Utils.FindChild(prefab.transform, "DrakeSaddle");
                 GameObject attached = Instantiate(saddle.gameObject, Utils.FindChild(transform, "Spine1"), false);
@@ -226,12 +226,12 @@ namespace RideableDrakes
         {
             if (!view || !view.IsValid() || !view.IsOwner() || !Permanent || view.GetZDO().GetBool(DropKey, false)) return;
             view.GetZDO().Set(DropKey, true);
-            Instantiate(ZNetScene.instance.GetPrefab("DrakeSaddle"), character.GetCenterPoint(), Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = 1;
+            Instantiate(ZNetScene.instance.GetPrefab(ItemRegistration.Saddle), character.GetCenterPoint(), Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = 1;
         }
     }
 
     // Drake prefabs receive the taming component as soon as they awake.
-    [HarmonyPatch(typeof(Character), "Awake")] internal static class DrakeTamingSpawn { private static void Postfix(Character __instance) { if (__instance.GetComponent<ZNetView>() is ZNetView view && view.IsValid()) { int prefab = view.GetZDO().GetPrefab(); if ((prefab == "Hatchling".GetStableHashCode() || prefab == "TamedDrake".GetStableHashCode()) && !__instance.GetComponent<DrakeTaming>()) __instance.gameObject.AddComponent<DrakeTaming>(); } } }
+    [HarmonyPatch(typeof(Character), "Awake")] internal static class DrakeTamingSpawn { private static void Postfix(Character __instance) { if (__instance.GetComponent<ZNetView>() is ZNetView view && view.IsValid()) { int prefab = view.GetZDO().GetPrefab(); if ((prefab == "Hatchling".GetStableHashCode() || prefab == CreatureRegistration.PrefabName.GetStableHashCode()) && !__instance.GetComponent<DrakeTaming>()) __instance.gameObject.AddComponent<DrakeTaming>(); } } }
 
     // A permanent mount drops its saddle when it dies.
     [HarmonyPatch(typeof(Character), "OnDeath")] internal static class DrakeSaddleRecovery { private static void Prefix(Character __instance) { __instance.GetComponent<DrakeTaming>()?.DropSaddle(); } }

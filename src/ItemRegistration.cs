@@ -27,7 +27,7 @@ namespace RideableDrakes
             data.m_shared.m_name = title;
             data.m_shared.m_description = description;
             data.m_shared.m_maxQuality = 1;
-            if (name == "TranquilizerDart")
+            if (name == Dart)
             {
                 data.m_shared.m_damages = default(HitData.DamageTypes);
                 data.m_shared.m_damagesPerLevel = default(HitData.DamageTypes);
@@ -83,7 +83,7 @@ namespace RideableDrakes
         internal static readonly int Marker = "RD_Tranquilizer".GetStableHashCode();
         private static void Prefix(HitData hitData, ItemDrop.ItemData ammo)
         {
-            if (ammo?.m_dropPrefab?.name != "TranquilizerDart" || hitData == null) return;
+            if (ammo?.m_dropPrefab?.name != ItemRegistration.Dart || hitData == null) return;
             hitData.m_damage = default(HitData.DamageTypes);
             hitData.m_pushForce = 0F;
             hitData.m_statusEffectHash = Marker;
@@ -112,7 +112,7 @@ namespace RideableDrakes
             if (!(player.GetDoodadController() is DrakeMount mount) || !mount.IsValid()) return true;
             Character drake = (Character)mount.GetControlledComponent();
             __instance.m_mountPanel.SetActive(true);
-            __instance.m_mountIcon.overrideSprite = ZNetScene.instance.GetPrefab("DrakeSaddle")
+            __instance.m_mountIcon.overrideSprite = ZNetScene.instance.GetPrefab(ItemRegistration.Saddle)
                 .GetComponent<ItemDrop>().m_itemData.GetIcon();
             __instance.m_mountHealthBarSlow.SetValue(drake.GetHealthPercentage());
             __instance.m_mountHealthBarFast.SetValue(drake.GetHealthPercentage());
