@@ -52,8 +52,7 @@ namespace RideableDrakes
             bool sprinting = ridden && sprint && Mathf.Abs(forward) > 0.01F;
             mount.UpdateFlightStamina(dt, Grounded, sprinting);
             bool exhausted = !ridden || mount.Exhausted;
-            float appliedTurn = (exhausted ? 0F : turn);
-            float yaw = appliedTurn * Plugin.TurnSpeed.Value * dt;
+            float yaw = (exhausted ? 0F : turn) * Plugin.TurnSpeed.Value * dt;
             Quaternion rotation = body.rotation * Quaternion.Euler(0F, yaw, 0F);
             body.MoveRotation(rotation);
             // Sprint speed scales with the rider's skill.
