@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using RideableDrakes;
-using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -112,7 +111,6 @@ public static class Host
     private static string Status(Character drake)
     {
         Hud hud = Hud.instance;
-        TMP_Text[] texts = { hud.m_mountNameText, hud.m_mountHealthText, hud.m_mountStaminaText };
         string text = $"player at {Player.transform.position}, {(Player.IsAttached() ? "riding" : "on foot")}\n";
         if (drake)
         {
@@ -124,7 +122,7 @@ public static class Host
                     $", enemy health bar {(EnemyHud.instance.m_shown.Contains(drake) ? "shown" : "hidden")}\n";
         }
         else text += "no drake\n";
-        if (hud.m_mountPanel.activeSelf) text += $"mount panel: {texts[0].text}, health {texts[1].text}, stamina {texts[2].text}\n";
+        if (hud.m_mountPanel.activeSelf) text += $"mount panel: {hud.m_mountNameText.text}, health {hud.m_mountHealthText.text}, stamina {hud.m_mountStaminaText.text}\n";
         return text + $"camera at {GameCamera.instance.transform.position}\n" +
                $"message: {Localization.instance.Localize(Player.m_lastMessage)}\n" + Inventory(Player.GetInventory());
     }
